@@ -15,7 +15,7 @@ public class GUItext : MonoBehaviour{
     public float cameraRotX;
     public float cameraRotY;
 
-    private int dispmode;
+    public int dispmode;
     private string dialogtext;
     private bool dispCursor;
     private int textureSize_x;
