@@ -93,8 +93,8 @@ public void CheckCommandline(){
 
 /// <summary>
 /// Returns the index just past the first match of pattern in buf, or -1 if there is none. Only the
-/// first 64000 bytes are searched. After a mismatch the count resets to zero without rechecking the
-/// current byte, so a pattern that overlaps itself can be missed.
+/// first 64000 bytes are searched. After a mismatch the search starts again one byte after the
+/// start of the partial match.
 /// </summary>
 public int find_data(byte[] buf, int[] pattern) {
 
@@ -113,6 +113,7 @@ public int find_data(byte[] buf, int[] pattern) {
           return i+1;
         }
       }else{
+        i -= n;
         n = 0;
       }
     }
