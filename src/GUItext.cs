@@ -246,7 +246,7 @@ public string get_nexturl(string url,int offset) {
       }
       n+=offset;
       if(n<0)n=0;
-      i = 1;
+      i = chars.Length;
       while(i <= n)i*=chars.Length;
       i/=chars.Length;
       url = "";
