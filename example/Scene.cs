@@ -21,6 +21,7 @@ public static class Scene {
         browser.filterFiles = true;
         browser.filterFileExtensions = new string[] { "jpg", "JPG", "jpeg", "png" };
         GUItext menu = new GameObject("URLMenu").AddComponent<GUItext>();
+        // The values the scene gives the script: an empty field, and a blank cursor placeholder.
         menu.urltext = "";
         menu.CursorTexture = new Texture2D(36, 36);
         menu.CursorTexture.name = "Cursor";

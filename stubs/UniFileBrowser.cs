@@ -12,7 +12,7 @@ public class UniFileBrowser : MonoBehaviour {
     public bool filterFiles;
     public string[] filterFileExtensions = new string[0];
     public int OculusOffset;
-    public Rect defaultFileWindowRect = new Rect(0, 0, 300, 400);
+    public Rect defaultFileWindowRect;
     Rect fileWindowRect;
     Action closeMessage;
     Action<string> chosen;

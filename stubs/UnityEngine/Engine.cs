@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using SkiaSharp;
 
 namespace UnityEngine {
@@ -159,10 +160,11 @@ public class Texture2D : Texture {
 
     // Decodes JPEG or PNG bytes and takes their size; other bytes leave the texture as it is.
     public bool LoadImage(byte[] data) {
-        SKBitmap decoded = data.Length > 0 ? SKBitmap.Decode(data) : null;
-        if (decoded == null) return false;
-        bitmap = decoded;
-        return true;
+        using (SKCodec codec = SKCodec.Create(new MemoryStream(data))) {
+            if (codec == null) return false;
+            bitmap = SKBitmap.Decode(codec);
+            return true;
+        }
     }
 
     // Copies a rectangle of RenderTexture.active into this texture.
