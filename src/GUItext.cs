@@ -84,9 +84,9 @@ public void CheckCommandline(){
       break;
     }else{
       if(arg[i].ToLower() == "-executemethod")i++;
-      if(arg[i].ToLower() == "-exportpackage")i++;
-      if(arg[i].ToLower() == "-logfile")i++;
-      if(arg[i].ToLower() == "-projectpath")i++;
+      else if(arg[i].ToLower() == "-exportpackage")i++;
+      else if(arg[i].ToLower() == "-logfile")i++;
+      else if(arg[i].ToLower() == "-projectpath")i++;
     }
   }
 }
@@ -231,7 +231,8 @@ public string get_nexturl(string url,int offset) {
   }else{
     string dir = url.Substring(0,i+1);
     url = url.Substring(i+1);
-    int n;
+    System.Numerics.BigInteger n;
+    System.Numerics.BigInteger k;
     if(dir.IndexOf("/spheres/")>=0){
       n = int.Parse(url);
       n+=offset;
@@ -246,15 +247,15 @@ public string get_nexturl(string url,int offset) {
       }
       n+=offset;
       if(n<0)n=0;
-      i = chars.Length;
-      while(i <= n)i*=chars.Length;
-      i/=chars.Length;
+      k = chars.Length;
+      while(k <= n)k*=chars.Length;
+      k/=chars.Length;
       url = "";
-      while(i>=1){
-        j = (int)Mathf.Floor(n/i);
+      while(k>=1){
+        j = (int)(n/k);
         url += chars.Substring(j,1);
-        n -= i * j;
-        i /= chars.Length;
+        n -= k * j;
+        k /= chars.Length;
       }
     }else{
         return "";
@@ -269,6 +270,9 @@ public int setSphereZenith(object sphere,byte[] buf){
   int pos;
   zenith_x_pos = -1;
   zenith_y_pos = -1;
+  zenith_x = 0;
+  zenith_y = 0;
+  setTransformZenith(sphere);
   // The match ends just before a four-byte big-endian offset. Adding 12 to that offset gives the
   // position of two consecutive eight-byte rationals, X first and then Y, which are 16 bytes in
   // all.
@@ -474,8 +478,7 @@ public void OnGUI() {
         save_file = false;
       }
 
-      if(save_file){
-        saveZenithFile(displayFile,zenith_x,zenith_x_pos,zenith_y,zenith_y_pos);
+      if(save_file && saveZenithFile(displayFile,zenith_x,zenith_x_pos,zenith_y,zenith_y_pos)){
         dispCursor = false;
         dispmode = 0;
         inZenithMode = false;
@@ -576,6 +579,7 @@ public IEnumerator DoCaptureTexture(string fname){
     fs = null;
     System.Diagnostics.Process.Start(fname);
   }catch(System.Exception){
+    if(fs != null)fs.Close();
   }
 }
 
@@ -643,6 +647,7 @@ public void loadTextureFile(string fname){
 
     dispmode=0;
   }catch(System.Exception){
+    if(fs != null)fs.Close();
   }
 }
 
@@ -669,9 +674,9 @@ public void write_s_rational( System.IO.FileStream fs , float r){
 
 /// <summary>
 /// The positions come from the last setSphereZenith call on this file. A position below 0 means
-/// nothing was found there, and that value is skipped.
+/// nothing was found there, and that value is skipped. Returns false when the file cannot be written.
 /// </summary>
-public void saveZenithFile(string fname,object zenithX,object zenithXpos,object zenithY,object zenithYpos){
+public bool saveZenithFile(string fname,object zenithX,object zenithXpos,object zenithY,object zenithYpos){
   System.IO.FileStream fw = null;
 
   try {
@@ -691,7 +696,10 @@ public void saveZenithFile(string fname,object zenithX,object zenithXpos,object 
     fw.Close();
     fw = null;
   }catch(System.Exception){
+    if(fw != null)fw.Close();
+    return false;
   }
+  return true;
 }
 /// <summary>
 /// The zenith is read from the raw bytes before decoding. A texture is created once and then reused

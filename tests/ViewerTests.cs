@@ -46,17 +46,24 @@ public class ViewerTests {
         return path;
     }
 
-    [Fact]
-    public void OpensThePictureNamedOnTheCommandLine() {
+    // Starts the built example with these arguments and returns its first screen.
+    static string Start(params string[] args) {
         ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "-logfile", "x.log", Picture("a.jpg", 64, 100, 0) }) {
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+        foreach (string arg in args) {
             start.ArgumentList.Add(arg);
         }
         using (Process viewer = Process.Start(start)) {
             viewer.StandardInput.WriteLine("wait 0.02");
             viewer.StandardInput.Close();
-            Assert.Contains("sphere (10.0, 90.0, 0.0) texture 64x32", viewer.StandardOutput.ReadToEnd());
+            return viewer.StandardOutput.ReadToEnd();
         }
+    }
+
+    [Fact]
+    public void OpensThePictureNamedOnTheCommandLine() {
+        Assert.Contains("sphere (0.0, 90.0, 0.0) texture none", Start("-logfile"));
+        Assert.Contains("sphere (10.0, 90.0, 0.0) texture 64x32", Start("-logfile", "x.log", Picture("a.jpg", 64, 100, 0)));
     }
 
     [Fact]
@@ -99,11 +106,11 @@ public class ViewerTests {
 
     [Fact]
     public void NextAndPrevStepThroughTheFolderSkippingFilteredFilesAndWrapping() {
-        Picture("c.jpg", 32, 0, 0);
+        File.WriteAllBytes(Path.Combine(folder, "c.jpg"), new SKBitmap(32, 16).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
         File.WriteAllText(Path.Combine(folder, "b.txt"), "not a picture");
-        string[] screens = Play("click", "click Open File Browser", "type " + Picture("a.jpg", 64, 0, 0), "click Open",
+        string[] screens = Play("click", "click Open File Browser", "type " + Picture("a.jpg", 64, 100, 0), "click Open",
                                 "button Next", "button Next", "click", "click <<Prev (z)");
-        Assert.Contains("texture 32x16", screens[4]);
+        Assert.Contains("sphere (0.0, 90.0, 0.0) texture 32x16", screens[4]);
         Assert.Contains("texture 64x32", screens[5]);
         Assert.Contains("texture 32x16", screens[7]);
     }
@@ -206,6 +213,7 @@ public class ViewerTests {
         Assert.Equal("http://h/s/10", menu.get_nexturl("http://h/s/z", 1));
         Assert.Equal("http://h/s/z", menu.get_nexturl("http://h/s/10", -1));
         Assert.Equal("http://h/s/0", menu.get_nexturl("http://h/s/1", -1));
+        Assert.Equal("http://h/s/A00001", menu.get_nexturl("http://h/s/A00000", 1));
         Assert.Equal("", menu.get_nexturl("http://h/s/a-b", 1));
         Assert.Equal("https://theta360.com/s/abc", menu.ExtractURL("abc"));
         Assert.Equal("http://h/s/1", menu.ExtractURL("http://h/s/1"));
@@ -217,7 +225,7 @@ public class ViewerTests {
         int[] entry = { 0, 3, 0, 10, 0, 0, 0, 2 };
         Assert.Equal(10, menu.find_data(new byte[] { 1, 0, 0, 3, 0, 10, 0, 0, 0, 2, 0, 0 }, entry));
         Assert.Equal(-1, menu.find_data(new byte[] { 0, 3, 0, 10, 0, 0, 0, 3 }, entry));
-        Assert.Equal(-1, menu.setSphereZenith(null, new byte[] { 0, 3, 0, 10, 0, 0, 0, 2, 0, 0, 1, 0 }));
+        Assert.Equal(-1, menu.setSphereZenith(new GameObject("PanoramaSphere"), new byte[] { 0, 3, 0, 10, 0, 0, 0, 2, 0, 0, 1, 0 }));
         Assert.Equal(-1, menu.zenith_x_pos);
     }
 }
