@@ -8,8 +8,8 @@ public class CameraControl : MonoBehaviour
     public virtual void Start()
     {
         var OVRCC = GameObject.Find("OVRCameraController");
-        var _dispticker = OVRCC.GetComponent("OVRDevice");
-        if (RuntimeServices.ToBool(RuntimeServices.InvokeBinaryOperator("op_GreaterThan", UnityRuntimeServices.GetProperty(_dispticker, "SensorCount"), 0)))
+        var ovrDevice = OVRCC.GetComponent("OVRDevice");
+        if (RuntimeServices.ToBool(RuntimeServices.InvokeBinaryOperator("op_GreaterThan", UnityRuntimeServices.GetProperty(ovrDevice, "SensorCount"), 0)))
         {
             isOculus = true;
         }
@@ -36,16 +36,16 @@ public class CameraControl : MonoBehaviour
     public virtual void Update()
     {
         var URLMenu = GameObject.Find("URLMenu");
-        var _topctrl = URLMenu.GetComponent("GUItext");
+        var menuScript = URLMenu.GetComponent("GUItext");
         var rotAddX = (float)(Input.GetAxis("Horizontal") * SPEED * Time.deltaTime);
         var rotAddY = (float)(Input.GetAxis("Vertical") * SPEED * Time.deltaTime);
         var zoomAddY = (float)(Input.GetAxis("Zoom") * ZOOMSPEED * Time.deltaTime);
         // In dispmode 3 the method returns before any rotation, zoom or reset is applied.
-        if (RuntimeServices.EqualityOperator(UnityRuntimeServices.GetProperty(_topctrl, "dispmode"), 3))
+        if (RuntimeServices.EqualityOperator(UnityRuntimeServices.GetProperty(menuScript, "dispmode"), 3))
         {
             return;
         }
-        if ((!RuntimeServices.ToBool(UnityRuntimeServices.GetProperty(_topctrl, "inZenithMode"))))
+        if ((!RuntimeServices.ToBool(UnityRuntimeServices.GetProperty(menuScript, "inZenithMode"))))
         {
             absoluteRotX += rotAddX;
             absoluteRotY -= rotAddY;
@@ -77,9 +77,9 @@ public class CameraControl : MonoBehaviour
         var PanoramaSphere = GameObject.Find("PanoramaSphere");
         // The angles are crossed: vertical input goes to cameraRotX and horizontal input to
         // cameraRotY.
-        RuntimeServices.SetProperty(_topctrl, "cameraRotX", absoluteRotY);
-        RuntimeServices.SetProperty(_topctrl, "cameraRotY", absoluteRotX);
-        UnityRuntimeServices.Invoke(_topctrl, "setTransformZenith", new object[] {
+        RuntimeServices.SetProperty(menuScript, "cameraRotX", absoluteRotY);
+        RuntimeServices.SetProperty(menuScript, "cameraRotY", absoluteRotX);
+        UnityRuntimeServices.Invoke(menuScript, "setTransformZenith", new object[] {
                     PanoramaSphere}, typeof(MonoBehaviour));
         if ((!isOculus))
         {
