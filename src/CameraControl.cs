@@ -20,9 +20,9 @@ public class CameraControl : MonoBehaviour
         absoluteRotX = 0;
         absoluteRotY = 0;
         absoluteZoom = ZOOM_INITVALUE;
-        if ((((UnityEngine.Object)this).name == "NormalCamera"))
+        if (name == "NormalCamera")
         {
-            if ((!isOculus && (!((camera.aspect <= 1)))))
+            if (!isOculus && !(camera.aspect <= 1))
             {
                 // A wide screen keeps the configured value as its horizontal angle by converting
                 // it to vertical, e.g. 60° at aspect 2 becomes about 32.2°.
@@ -37,28 +37,28 @@ public class CameraControl : MonoBehaviour
     {
         var URLMenu = GameObject.Find("URLMenu");
         var menuScript = URLMenu.GetComponent("GUItext");
-        var rotAddX = (float)(Input.GetAxis("Horizontal") * SPEED * Time.deltaTime);
-        var rotAddY = (float)(Input.GetAxis("Vertical") * SPEED * Time.deltaTime);
-        var zoomAddY = (float)(Input.GetAxis("Zoom") * ZOOMSPEED * Time.deltaTime);
+        var rotAddX = Input.GetAxis("Horizontal") * SPEED * Time.deltaTime;
+        var rotAddY = Input.GetAxis("Vertical") * SPEED * Time.deltaTime;
+        var zoomAddY = Input.GetAxis("Zoom") * ZOOMSPEED * Time.deltaTime;
         // In dispmode 3 the method returns before any rotation, zoom or reset is applied.
         if (RuntimeServices.EqualityOperator(UnityRuntimeServices.GetProperty(menuScript, "dispmode"), 3))
         {
             return;
         }
-        if ((!RuntimeServices.ToBool(UnityRuntimeServices.GetProperty(menuScript, "inZenithMode"))))
+        if (!RuntimeServices.ToBool(UnityRuntimeServices.GetProperty(menuScript, "inZenithMode")))
         {
             absoluteRotX += rotAddX;
             absoluteRotY -= rotAddY;
         }
-        if ((!isOculus))
+        if (!isOculus)
         {
             absoluteZoom -= zoomAddY;
             // Clamps zoom to the range 0 to ZOOM_MAX.
-            if ((absoluteZoom < 0))
+            if (absoluteZoom < 0)
             {
                 absoluteZoom = 0;
             }
-            if ((absoluteZoom > ZOOM_MAX))
+            if (absoluteZoom > ZOOM_MAX)
             {
                 absoluteZoom = ZOOM_MAX;
             }
@@ -81,7 +81,7 @@ public class CameraControl : MonoBehaviour
         RuntimeServices.SetProperty(menuScript, "cameraRotY", absoluteRotX);
         UnityRuntimeServices.Invoke(menuScript, "setTransformZenith", new object[] {
                     PanoramaSphere}, typeof(MonoBehaviour));
-        if ((!isOculus))
+        if (!isOculus)
         {
             var currentFOV = camera.fieldOfView;
             // Horizontal angle from the vertical field of view and aspect, e.g. vertical 60° at
@@ -95,7 +95,7 @@ public class CameraControl : MonoBehaviour
             var ZOOMSTEP2_DEPTH = 20;
             // On a wide view the zoom curve drives the horizontal angle, so the default is
             // converted to horizontal too; otherwise it drives the vertical angle.
-            if ((currentH > currentFOV))
+            if (currentH > currentFOV)
             {
                 effectiveFOV = currentH;
                 defaultH = ((Mathf.Atan(camera.aspect * Mathf.Tan(defaultFOV * 3.14159274f / 180 / 2)) / 3.14159274f) * 180) * 2;
@@ -104,24 +104,24 @@ public class CameraControl : MonoBehaviour
             // Zoom is piecewise: 0 to STEP1 widens the FOV from ZOOM_MINFOV to the default, STEP1
             // to STEP2 pulls the camera back to depth -20, and above STEP2 widens the FOV to
             // ZOOM_MAXFOV at depth -20.
-            if ((absoluteZoom <= ZOOM_STEP1))
+            if (absoluteZoom <= ZOOM_STEP1)
             {
-                effectiveFOV = (float)(((defaultH - ZOOM_MINFOV) * absoluteZoom) / ZOOM_STEP1 + ZOOM_MINFOV);
+                effectiveFOV = ((defaultH - ZOOM_MINFOV) * absoluteZoom) / ZOOM_STEP1 + ZOOM_MINFOV;
             }
             else
             {
-                if ((absoluteZoom <= ZOOM_STEP2))
+                if (absoluteZoom <= ZOOM_STEP2)
                 {
                     // Linear in depth, e.g. absoluteZoom 95 gives (-20 * 25) / 50 = -10.
                     newZoomY = ((0 - ZOOMSTEP2_DEPTH) * (absoluteZoom - ZOOM_STEP1)) / (ZOOM_STEP2 - ZOOM_STEP1);
                 }
                 else
                 {
-                    effectiveFOV = (float)(((ZOOM_MAXFOV - defaultH) * (absoluteZoom - ZOOM_STEP2)) / (ZOOM_MAX - ZOOM_STEP2) + defaultH);
+                    effectiveFOV = ((ZOOM_MAXFOV - defaultH) * (absoluteZoom - ZOOM_STEP2)) / (ZOOM_MAX - ZOOM_STEP2) + defaultH;
                     newZoomY = -ZOOMSTEP2_DEPTH;
                 }
             }
-            if ((!isFixedH))
+            if (!isFixedH)
             {
                 // Converts the horizontal angle back to the vertical angle that Unity's
                 // fieldOfView expects.
@@ -131,7 +131,7 @@ public class CameraControl : MonoBehaviour
             {
                 newFOV = effectiveFOV;
             }
-            camera.fieldOfView = RuntimeServices.UnboxSingle(newFOV);
+            camera.fieldOfView = newFOV;
             var position = camera.transform.position;
             position.z = newZoomY;
             camera.transform.position = position;

@@ -39,8 +39,6 @@ public static class RuntimeServices {
     }
 
     public static bool ToBool(object value) { return value is bool ? (bool)value : value != null; }
-
-    public static float UnboxSingle(object value) { return Convert.ToSingle(value); }
 }
 
 }
