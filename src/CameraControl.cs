@@ -26,7 +26,7 @@ public class CameraControl : MonoBehaviour
             {
                 // A wide screen keeps the configured value as its horizontal angle by converting
                 // it to vertical, e.g. 60° at aspect 2 becomes about 32.2°.
-                camera.fieldOfView = ((Mathf.Atan(Mathf.Tan(camera.fieldOfView * 3.14159274f / 180 / 2) / camera.aspect) / 3.14159274f) * 180) * 2;
+                camera.fieldOfView = ((Mathf.Atan(Mathf.Tan(camera.fieldOfView * Mathf.PI / 180 / 2) / camera.aspect) / Mathf.PI) * 180) * 2;
             }
             // Only the camera named NormalCamera sets this; on any other camera it stays 0.
             defaultFOV = camera.fieldOfView;
@@ -86,7 +86,7 @@ public class CameraControl : MonoBehaviour
             var currentFOV = camera.fieldOfView;
             // Horizontal angle from the vertical field of view and aspect, e.g. vertical 60° at
             // aspect 2 gives about 98°.
-            var currentH = ((Mathf.Atan(camera.aspect * Mathf.Tan(currentFOV * 3.14159274f / 180 / 2)) / 3.14159274f) * 180) * 2;
+            var currentH = ((Mathf.Atan(camera.aspect * Mathf.Tan(currentFOV * Mathf.PI / 180 / 2)) / Mathf.PI) * 180) * 2;
             var effectiveFOV = currentFOV;
             var defaultH = defaultFOV;
             var newZoomY = 0f;
@@ -98,7 +98,7 @@ public class CameraControl : MonoBehaviour
             if (currentH > currentFOV)
             {
                 effectiveFOV = currentH;
-                defaultH = ((Mathf.Atan(camera.aspect * Mathf.Tan(defaultFOV * 3.14159274f / 180 / 2)) / 3.14159274f) * 180) * 2;
+                defaultH = ((Mathf.Atan(camera.aspect * Mathf.Tan(defaultFOV * Mathf.PI / 180 / 2)) / Mathf.PI) * 180) * 2;
                 isFixedH = false;
             }
             // Zoom is piecewise: 0 to STEP1 widens the FOV from ZOOM_MINFOV to the default, STEP1
@@ -125,7 +125,7 @@ public class CameraControl : MonoBehaviour
             {
                 // Converts the horizontal angle back to the vertical angle that Unity's
                 // fieldOfView expects.
-                newFOV = (Mathf.Atan(Mathf.Tan(effectiveFOV * 3.14159274f / 180 / 2) / camera.aspect) / 3.14159274f) * 180 * 2;
+                newFOV = (Mathf.Atan(Mathf.Tan(effectiveFOV * Mathf.PI / 180 / 2) / camera.aspect) / Mathf.PI) * 180 * 2;
             }
             else
             {

@@ -246,6 +246,7 @@ public static class GUI {
 }
 
 public static class Mathf {
+    public const float PI = 3.14159274f;
     public static float Atan(float f) { return (float)Math.Atan(f); }
     public static float Tan(float f) { return (float)Math.Tan(f); }
     public static float Abs(float f) { return Math.Abs(f); }
