@@ -177,8 +177,8 @@ public string get_nextfile(string file,int offset){
           }
           if( UniFileBrowser.use.filterFiles == true && UniFileBrowser.use.filterFileExtensions.Length > 0 ){
               bool cmp = true;
-              for(int ext2 = 0;ext2 < UniFileBrowser.use.filterFileExtensions.Length;ext2++ ){
-                  if( fileInfo[i].Name.EndsWith( UniFileBrowser.use.filterFileExtensions[ext2] ) == true ){
+              for(int ext = 0;ext < UniFileBrowser.use.filterFileExtensions.Length;ext++ ){
+                  if( fileInfo[i].Name.EndsWith( UniFileBrowser.use.filterFileExtensions[ext] ) == true ){
                       cmp = false;
                       break;
                   }
@@ -386,15 +386,15 @@ public void OnGUI() {
     // On a head-mounted display each eye gets its own centre, shifted by Screen.width/4.8 to the
     // left or right. On a normal screen both centres are the same, so the Ocu* helpers draw only
     // once.
-    int center_x = (int)(centerx - Screen.width/ 4.8f);
+    int left_x = (int)(centerx - Screen.width/ 4.8f);
     int right_x = (int)(centerx + Screen.width/ 4.8f);
     int centery = Screen.height/2;
     string str = null;
     bool save_file = false;
 
     if(!isOculus){
-      center_x = centerx;
-      right_x = center_x;
+      left_x = centerx;
+      right_x = left_x;
     }
 
     GUI.depth = 0;
@@ -404,15 +404,15 @@ public void OnGUI() {
         break;
       case 1:
         dispCursor = true;
-        OcuLabel(center_x,right_x,centery,-170,-55,270,30,"Enter theta360.com url");
-        urltext = (string)OcuTextField(center_x,right_x,centery,-170,-30,270,30,urltext,256);
-        bool load_go = (bool)OcuButton(center_x,right_x,centery,100,-30 ,70,30,"Load");
-        bool open_file = (bool)OcuButton(center_x,right_x,centery,-70,10 ,140,30,"Open File Browser");
-        bool prev_file = (bool)OcuButton(center_x,right_x,centery,-170,10 ,100,30,"<<Prev (z)");
-        bool next_file = (bool)OcuButton(center_x,right_x,centery,70,10 ,100,30,"(x) Next>>");
-        bool close_go = (bool)OcuButton(center_x,right_x,centery,30,-55 ,70,20,"Close");
-        bool exit_go = (bool)OcuButton(center_x,right_x,centery,100,-55 ,70,20,"Exit");
-        save_file = (bool)OcuButton(center_x,right_x,centery,-170,50 ,340,30,"Save This Picture");
+        OcuLabel(left_x,right_x,centery,-170,-55,270,30,"Enter theta360.com url");
+        urltext = (string)OcuTextField(left_x,right_x,centery,-170,-30,270,30,urltext,256);
+        bool load_go = (bool)OcuButton(left_x,right_x,centery,100,-30 ,70,30,"Load");
+        bool open_file = (bool)OcuButton(left_x,right_x,centery,-70,10 ,140,30,"Open File Browser");
+        bool prev_file = (bool)OcuButton(left_x,right_x,centery,-170,10 ,100,30,"<<Prev (z)");
+        bool next_file = (bool)OcuButton(left_x,right_x,centery,70,10 ,100,30,"(x) Next>>");
+        bool close_go = (bool)OcuButton(left_x,right_x,centery,30,-55 ,70,20,"Close");
+        bool exit_go = (bool)OcuButton(left_x,right_x,centery,100,-55 ,70,20,"Exit");
+        save_file = (bool)OcuButton(left_x,right_x,centery,-170,50 ,340,30,"Save This Picture");
         if(load_go){
            urltext = ExtractURL(urltext);
            fetchURL(urltext);
@@ -422,8 +422,8 @@ public void OnGUI() {
         }
         if(open_file){
           dispmode = 3;
-          UniFileBrowser.use.OculusOffset = right_x - center_x;
-          UniFileBrowser.use.defaultFileWindowRect = new Rect(center_x - 150,centery - 200,300,400);
+          UniFileBrowser.use.OculusOffset = right_x - left_x;
+          UniFileBrowser.use.defaultFileWindowRect = new Rect(left_x - 150,centery - 200,300,400);
           UniFileBrowser.use.SetFileWindowRect(UniFileBrowser.use.defaultFileWindowRect);
           UniFileBrowser.use.SendWindowCloseMessage( CloseFile );
           UniFileBrowser.use.OpenFileWindow( OpenFile );
@@ -440,8 +440,8 @@ public void OnGUI() {
         }
         if(save_file){
           dispmode = 3;
-          UniFileBrowser.use.OculusOffset = right_x - center_x;
-          UniFileBrowser.use.defaultFileWindowRect = new Rect(center_x - 150,centery - 200,300,400);
+          UniFileBrowser.use.OculusOffset = right_x - left_x;
+          UniFileBrowser.use.defaultFileWindowRect = new Rect(left_x - 150,centery - 200,300,400);
           UniFileBrowser.use.SetFileWindowRect(UniFileBrowser.use.defaultFileWindowRect);
           UniFileBrowser.use.SendWindowCloseMessage( CloseFile );
           UniFileBrowser.use.SaveFileWindow( SaveFile );
@@ -450,10 +450,10 @@ public void OnGUI() {
       case 2:
         dispCursor = false;
         if(isOculus){
-          GUI.Box(new Rect(center_x - 100,centery -15,200,30),dialogtext);
+          GUI.Box(new Rect(left_x - 100,centery -15,200,30),dialogtext);
           GUI.Box(new Rect(right_x - 100,centery -15,200,30),dialogtext);
         }else{
-          GUI.Box(new Rect(center_x - 100,centery -15,200,30),dialogtext);
+          GUI.Box(new Rect(left_x - 100,centery -15,200,30),dialogtext);
         }
         break;
       case 3:
@@ -464,16 +464,16 @@ public void OnGUI() {
     if(inZenithMode){
       str = "Zenith adjustment mode";
       if(isOculus){
-        GUI.Box(new Rect(center_x - 250,centery -150,250,30),str);
+        GUI.Box(new Rect(left_x - 250,centery -150,250,30),str);
         GUI.Box(new Rect(right_x - 250,centery -150,250,30),str);
       }else{
-        GUI.Box(new Rect(center_x - 250,centery -150,250,30),str);
+        GUI.Box(new Rect(left_x - 250,centery -150,250,30),str);
       }
 
       // The tilt can be written back only to a local file, never to a URL.
       if(displayFile != "" && !displayIsURL){
         dispCursor = true;
-        save_file = (bool)OcuButton(center_x,right_x,centery,180,-150 ,70,30,"Save");
+        save_file = (bool)OcuButton(left_x,right_x,centery,180,-150 ,70,30,"Save");
       }else{
         save_file = false;
       }
@@ -492,13 +492,13 @@ public void OnGUI() {
         if(mx >= 0 && my >= 0 && mx < Screen.width && my < Screen.height){
           // The pointer is mapped into the nearer eye's half so the cursor appears at the same
           // spot in both views.
-          if(Mathf.Abs(mx - center_x) < Mathf.Abs(mx - right_x)){
-              mx -= center_x;
+          if(Mathf.Abs(mx - left_x) < Mathf.Abs(mx - right_x)){
+              mx -= left_x;
           }else{
               mx -= right_x;
           }
           my -= centery;
-          GUI.DrawTexture(new Rect(center_x + mx,centery + my,36,36),CursorTexture);
+          GUI.DrawTexture(new Rect(left_x + mx,centery + my,36,36),CursorTexture);
           GUI.DrawTexture(new Rect(right_x + mx,centery + my,36,36),CursorTexture);
         }
       }else{
