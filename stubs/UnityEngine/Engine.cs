@@ -251,7 +251,6 @@ public static class Mathf {
     public static float Tan(float f) { return (float)Math.Tan(f); }
     public static float Abs(float f) { return Math.Abs(f); }
     public static float Round(float f) { return (float)Math.Round(f); }
-    public static float Floor(float f) { return (float)Math.Floor(f); }
 }
 
 public static class Application {
